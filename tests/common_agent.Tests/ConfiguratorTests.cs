@@ -24,6 +24,7 @@ namespace common_agent.Tests
             Assert.Null(configurator.LoadConfigFile(configurator.Settings().ConfigFile));
             configurator.SetDefault(new BaseArguments {Type = "default-type", GatewayCA = "default-ca", GatewayCliCert = "default-cert"});
             var (cfg, err) = configurator.AgentConfig();
+            File.Delete(file);
 
             Assert.Null(err);
             Assert.Equal("flag-token", cfg.Token);

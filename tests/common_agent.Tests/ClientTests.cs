@@ -1,0 +1,108 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Api;
+using common_agent;
+using Gateway;
+using Google.Protobuf.WellKnownTypes;
+using Xunit;
+using Action = Gateway.Action;
+using static common_agent.Tests.GatewayHarness;
+
+namespace common_agent.Tests
+{
+    public class ClientTests
+    {
+        [Fact]
+        public void RunHandsEachCommandToItsHandlerAndAcksInOrder()
+        {
+            var commands = new[]
+            {
+                new AgentCommand {Thing = new Thing {Id = Id("boiler")}},
+                new AgentCommand {Property = new Property {Id = Id("temperature")}},
+                new AgentCommand {Config = new Config {Id = Id("_configuration")}},
+                new AgentCommand {Write = new Write {Id = Id("setpoint")}},
+                new AgentCommand {Writes = new Writes {Writes_ = {new Write {Id = Id("mode")}}}},
+                new AgentCommand {Action = new Action {Id = Id("reset")}},
+                new AgentCommand {CommunicationStatus = new ComState {Status = ComState.Types.ComStatus.Connected}},
+                new AgentCommand {Delete = new Delete {Id = Id("boiler")}},
+                new AgentCommand(),
+                new AgentCommand {ActionRequest = new Action {Id = Id("reset")}}
+            };
+            var harness = new GatewayHarness(commands);
+
+            WaitFor(() => harness.Lines("ack ").Length == commands.Length);
+            harness.Stop();
+
+            Assert.Equal(new[]
+            {
+                "Thing boiler", "Property temperature", "Config _configuration", "Write setpoint", "Writes 1",
+                "Action reset", "ComState Connected", "Delete boiler"
+            }, harness.Agent.Calls);
+            Assert.Equal(new[]
+            {
+                "ack Thing: Ok", "ack Property: Ok", "ack Config: Ok", "ack Write: Error read only", "ack Writes: Ok",
+                "ack Action: Ok", "ack CommunicationStatus: Ok", "ack Delete: Ok",
+                "ack None: Error Unknown command received", "ack ActionRequest: Error Unknown command received"
+            }, harness.Lines("ack "));
+            Assert.True(harness.Agent.Closed);
+        }
+
+        [Fact]
+        public async Task WrongTokenEndsRun()
+        {
+            var harness = new GatewayHarness(new AgentCommand[0], "wrong");
+
+            await harness.Run.WaitAsync(TimeSpan.FromSeconds(15));
+            Assert.True(harness.Agent.Closed);
+            Assert.Single(harness.Lines("refused"));
+        }
+
+        [Fact]
+        public void NewClientRejectsAnIncompleteConfig()
+        {
+            Assert.ThrowsAny<Exception>(() => Client.NewClient(AgentConfig.NewBasicConfig("test", "", "gw:1", false)));
+            Assert.ThrowsAny<Exception>(() => Client.NewClient(AgentConfig.NewBasicConfig(null, "t", "gw:1", false)));
+            Assert.ThrowsAny<Exception>(() => Client.NewClient(AgentConfig.NewBasicConfig("test", "t", "", false)));
+        }
+
+        [Fact]
+        public async Task SendsReturnTheGatewaysAck()
+        {
+            var harness = new GatewayHarness(new AgentCommand[0]);
+            WaitFor(() => harness.Lines("agent connected").Length == 1);
+            var service = harness.Agent.Service;
+            var timeout = TimeSpan.FromSeconds(10);
+            var update = new UpdateBuilder();
+            update.AddTimedDelta(1, "setpoint", 1234, Delta.Types.DeltaType.Write, Value.ForNumber(60));
+            var request = SingleCommandBuilder.CreateCommand(1, "reset", CommandRequest.Types.CommandType.Action, new Struct());
+
+            var acks = new[]
+            {
+                await service.UpdateValue(update.Get()).Wait(timeout),
+                await service.ResponseToAction(new ActionResponse {Id = Id("reset")}).Wait(timeout),
+                await service.TriggerEvent(new Trigger {Id = Id("alarm")}).Wait(timeout),
+                await service.ASynchronousRequestCommand(request).Wait(timeout)
+            };
+            harness.Stop();
+
+            Assert.All(acks, ack => Assert.Equal(ResponseStatus.Success, ack.Status));
+            Assert.Equal(new[] {"update thing 1 setpoint Write: timestamp 1234 value 60"}, harness.Lines("update"));
+        }
+
+        [Fact]
+        public async Task UnansweredOrFailedSendsGiveErrorAcks()
+        {
+            var timedOut = await new Token(CancellationToken.None).Wait(TimeSpan.FromMilliseconds(50));
+            var service = new GatewayService(new Grpc.Core.Metadata(), CancellationToken.None);
+            service.SetGatewayClient(new Gateway.Gateway.GatewayClient(
+                new Grpc.Core.Channel("127.0.0.1:1", Grpc.Core.ChannelCredentials.Insecure)));
+
+            var failed = await service.TriggerEvent(new Trigger()).Wait(TimeSpan.FromSeconds(10));
+
+            Assert.Equal(new Ack {Status = ResponseStatus.Error, Msg = "took too long"}, timedOut);
+            Assert.Equal(ResponseStatus.Error, failed.Status);
+            Assert.Contains("Unavailable", failed.Msg);
+        }
+    }
+}

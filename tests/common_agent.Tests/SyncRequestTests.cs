@@ -1,0 +1,97 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using common_agent;
+using Gateway;
+using gateway_stub;
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
+using Xunit;
+using Action = Gateway.Action;
+using static common_agent.Tests.GatewayHarness;
+
+namespace common_agent.Tests
+{
+    public class SyncRequestTests
+    {
+        /// <summary>
+        /// Answers every sync request with the same sequence of commands.
+        /// </summary>
+        private sealed class SequenceGateway : Gateway.Gateway.GatewayBase
+        {
+            private readonly AgentCommand[] _sequence;
+
+            public SequenceGateway(params AgentCommand[] sequence)
+            {
+                _sequence = sequence;
+            }
+
+            public override async Task SendSyncCommandRequest(CommandRequest request,
+                IServerStreamWriter<AgentCommand> responseStream, ServerCallContext context)
+            {
+                foreach (var command in _sequence)
+                {
+                    await responseStream.WriteAsync(command);
+                }
+            }
+        }
+
+        private static (AgentCommand[], Errors) Request(Gateway.Gateway.GatewayBase gateway)
+        {
+            var server = StandInGateway.Start(0, gateway);
+            var service = new GatewayService(new Metadata(), CancellationToken.None);
+            service.SetGatewayClient(new Gateway.Gateway.GatewayClient(
+                new Channel("127.0.0.1:" + server.Ports.First().BoundPort, ChannelCredentials.Insecure)));
+            var payload = new Struct {Fields = {["rate"] = Value.ForNumber(5)}};
+            var request = SingleCommandBuilder.CreateCommand(1, "_configuration", CommandRequest.Types.CommandType.Config, payload);
+
+            var result = service.SynchronousRequestCommand(request, TimeSpan.FromSeconds(10));
+            server.KillAsync().Wait();
+            return result;
+        }
+
+        private static AgentCommand Status(ComState.Types.ComStatus status, string msg = "")
+        {
+            return new AgentCommand {CommunicationStatus = new ComState {Status = status, Msg = msg}};
+        }
+
+        [Fact]
+        public void SyncRequestReturnsTheGatewaysAnswer()
+        {
+            var (commands, err) = Request(new StandInGateway("secret", new AgentCommand[0], Console.Out));
+
+            Assert.Null(err);
+            var answer = Assert.Single(commands).ConfigurationResponse;
+            Assert.Equal(Id("_configuration"), answer.Id);
+            Assert.Equal(5, answer.Value.Fields["rate"].NumberValue);
+        }
+
+        [Fact]
+        public void OnlyCommandsAfterTheLastConnectedUpToDisconnectedAreKept()
+        {
+            var before = new AgentCommand {ActionResponse = new ActionResponse {Id = Id("before")}};
+            var kept = new AgentCommand {WriteValueResponse = new Write {Id = Id("kept")}};
+            var after = new AgentCommand {ActionRequest = new Action {Id = Id("after")}};
+
+            var (commands, err) = Request(new SequenceGateway(before, Status(ComState.Types.ComStatus.Connected),
+                new AgentCommand(), kept, Status(ComState.Types.ComStatus.Disconnected), after));
+
+            Assert.Null(err);
+            Assert.Equal(new[] {kept}, commands);
+        }
+
+        [Fact]
+        public void UnknownStatusAndUnlistedKindsAreErrors()
+        {
+            var connected = Status(ComState.Types.ComStatus.Connected);
+
+            var (lostCommands, lost) = Request(new SequenceGateway(connected, Status(ComState.Types.ComStatus.Unknown, "device lost")));
+            var (_, unlisted) = Request(new SequenceGateway(connected, new AgentCommand {Thing = new Thing()}));
+
+            Assert.Null(lostCommands);
+            Assert.Equal("device lost", lost.Message);
+            Assert.Same(Constants.ErrUnknownCommand, unlisted);
+        }
+    }
+}
