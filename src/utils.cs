@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using System.IO;
 using ValueTuple = System.ValueTuple;
 using Grpc.Core;
 
@@ -26,9 +27,10 @@ namespace common_agent
             Errors err = null;
             try {
                 if (!String.IsNullOrEmpty(clicert) && !String.IsNullOrEmpty(clikey)) {
-                    cred = new SslCredentials(cacert, new KeyCertificatePair(clicert, clikey));
+                    cred = new SslCredentials(File.ReadAllText(cacert),
+                        new KeyCertificatePair(File.ReadAllText(clicert), File.ReadAllText(clikey)));
                 } else {
-                    cred = new SslCredentials(cacert);
+                    cred = new SslCredentials(File.ReadAllText(cacert));
                 }
             }
             catch (Exception e)
