@@ -94,9 +94,7 @@ namespace common_agent.Tests
         public async Task UnansweredOrFailedSendsGiveErrorAcks()
         {
             var timedOut = await new Token(CancellationToken.None).Wait(TimeSpan.FromMilliseconds(50));
-            var service = new GatewayService(new Grpc.Core.Metadata(), CancellationToken.None);
-            service.SetGatewayClient(new Gateway.Gateway.GatewayClient(
-                new Grpc.Core.Channel("127.0.0.1:1", Grpc.Core.ChannelCredentials.Insecure)));
+            var service = ServiceTo("127.0.0.1:1");
 
             var failed = await service.TriggerEvent(new Trigger()).Wait(TimeSpan.FromSeconds(10));
 

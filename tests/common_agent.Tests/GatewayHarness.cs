@@ -57,6 +57,16 @@ namespace common_agent.Tests
             Server.KillAsync().Wait();
         }
 
+        /// <summary>
+        /// A GatewayService of its own, outside Client, sending to the given address.
+        /// </summary>
+        public static GatewayService ServiceTo(string address)
+        {
+            var service = new GatewayService(new Metadata(), CancellationToken.None);
+            service.SetGatewayClient(new Gateway.Gateway.GatewayClient(new Channel(address, ChannelCredentials.Insecure)));
+            return service;
+        }
+
         public static ID Id(string name)
         {
             return new ID {ThingId = 1, Name = name};

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using common_agent;
 using Gateway;
@@ -40,9 +39,7 @@ namespace common_agent.Tests
         private static (AgentCommand[], Errors) Request(Gateway.Gateway.GatewayBase gateway)
         {
             var server = StandInGateway.Start(0, gateway);
-            var service = new GatewayService(new Metadata(), CancellationToken.None);
-            service.SetGatewayClient(new Gateway.Gateway.GatewayClient(
-                new Channel("127.0.0.1:" + server.Ports.First().BoundPort, ChannelCredentials.Insecure)));
+            var service = ServiceTo("127.0.0.1:" + server.Ports.First().BoundPort);
             var payload = new Struct {Fields = {["rate"] = Value.ForNumber(5)}};
             var request = SingleCommandBuilder.CreateCommand(1, "_configuration", CommandRequest.Types.CommandType.Config, payload);
 
