@@ -148,9 +148,12 @@ namespace gateway_stub
             await responseStream.WriteAsync(Status(ComState.Types.ComStatus.Disconnected));
         }
 
-        private static AgentCommand Status(ComState.Types.ComStatus status)
+        /// <summary>
+        /// A communication status command, as a sync request's answer is framed.
+        /// </summary>
+        public static AgentCommand Status(ComState.Types.ComStatus status, string msg = "")
         {
-            return new AgentCommand {CommunicationStatus = new ComState {Status = status}};
+            return new AgentCommand {CommunicationStatus = new ComState {Status = status, Msg = msg}};
         }
 
         private static Task<Ack> Success()

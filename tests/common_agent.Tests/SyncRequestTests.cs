@@ -9,6 +9,7 @@ using Grpc.Core;
 using Xunit;
 using Action = Gateway.Action;
 using static common_agent.Tests.GatewayHarness;
+using static gateway_stub.StandInGateway;
 
 namespace common_agent.Tests
 {
@@ -46,11 +47,6 @@ namespace common_agent.Tests
             var result = service.SynchronousRequestCommand(request, TimeSpan.FromSeconds(10));
             server.KillAsync().Wait();
             return result;
-        }
-
-        private static AgentCommand Status(ComState.Types.ComStatus status, string msg = "")
-        {
-            return new AgentCommand {CommunicationStatus = new ComState {Status = status, Msg = msg}};
         }
 
         [Fact]
