@@ -16,6 +16,7 @@ namespace common_agent
 
         private readonly CancellationTokenSource _ctx;
         private Ack _ack;
+        private int _done;
 
         public Token(CancellationToken grpcContext)
         {
@@ -31,10 +32,12 @@ namespace common_agent
         public async Task<Ack> Wait(TimeSpan timeout)
         {
             Task<bool> task = IsComplete();
-            // When the delay wins, the token is marked timed out with an error Ack.
+            // When the delay wins, the token is marked timed out with an error Ack, unless a
+            // result came first; either way the Ack is read once Done has set it.
             if (await Task.WhenAny(task, Task.Delay(timeout, _ctx.Token)) != task)
             {
                 Done(null, Constants.ErrTimedOut);
+                await task;
             }
 
             return _ack;
@@ -42,9 +45,8 @@ namespace common_agent
 
         public async void Done(Ack ack, Exception error)
         {
-            // After the first completion the source is cancelled, so later calls return here and
-            // the first result stands.
-            if (_ctx.IsCancellationRequested) return;
+            // Only the first call goes on, even when two come at once, so the first result stands.
+            if (Interlocked.Exchange(ref _done, 1) == 1) return;
 
             if (error != null)
             {
@@ -67,7 +69,7 @@ namespace common_agent
 
             await _completed.Writer.WriteAsync(true);
             _completed.Writer.Complete();
-            // Cancelling marks the token finished and releases a pending Wait delay.
+            // Cancelling releases a pending Wait delay.
             _ctx.Cancel();
         }
 

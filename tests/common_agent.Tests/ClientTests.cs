@@ -102,5 +102,22 @@ namespace common_agent.Tests
             Assert.Equal(ResponseStatus.Error, failed.Status);
             Assert.Contains("Unavailable", failed.Msg);
         }
+
+        [Fact]
+        public async Task AReplyAtTheTimeoutGivesOneOfTheTwoAcks()
+        {
+            var success = new Ack {Status = ResponseStatus.Success};
+            var timedOut = new Ack {Status = ResponseStatus.Error, Msg = "took too long"};
+            for (var i = 0; i < 2000; i++)
+            {
+                var token = new Token(CancellationToken.None);
+                var start = new Barrier(2);
+                var reply = Task.Run(() => { start.SignalAndWait(); token.Done(new Ack(success), null); });
+                var timeout = Task.Run(() => { start.SignalAndWait(); token.Done(null, Constants.ErrTimedOut); });
+                await Task.WhenAll(reply, timeout);
+
+                Assert.Contains(await token.Wait(TimeSpan.FromSeconds(10)), new[] {success, timedOut});
+            }
+        }
     }
 }
