@@ -122,25 +122,25 @@ namespace common_agent
         }
 
         /// <summary>
-        /// Blocks the caller until the server stream ends, a disconnect or error status arrives, or
-        /// the gateway context is cancelled.
+        /// Blocks the caller until the server stream ends, a disconnect or error status arrives, the
+        /// timeout passes, or the gateway context is cancelled.
         /// </summary>
         public ValueTuple<Gateway.AgentCommand[], Errors> SynchronousRequestCommand(Gateway.CommandRequest request,
             TimeSpan timeout)
         {
             // Linked to the gateway context, so cancelling that context also stops reading the
             // stream.
-            CancellationTokenSource syncToken =
+            using CancellationTokenSource syncToken =
                 CancellationTokenSource.CreateLinkedTokenSource(new[] {_gatewayContext});
             // Null when no client is set; the reader task then returns at once and an empty array
-            // comes back.
-            AsyncServerStreamingCall<Gateway.AgentCommand> stream =
+            // comes back. Disposing the call on return also ends a read still in progress.
+            using AsyncServerStreamingCall<Gateway.AgentCommand> stream =
                 _gatewayClient?.SendSyncCommandRequest(request, _grpcMetadata, cancellationToken: _gatewayContext);
 
             List<Gateway.AgentCommand> commandList = new List<Gateway.AgentCommand>();
             Errors error = null;
 
-            Task.Run(async () =>
+            if (!Task.Run(async () =>
             {
                 if (stream == null)
                 {
@@ -197,7 +197,10 @@ namespace common_agent
                             return;
                     }
                 }
-            }, syncToken.Token).Wait(syncToken.Token);
+            }, syncToken.Token).Wait(timeout, syncToken.Token))
+            {
+                return (null, Constants.ErrTimedOut);
+            }
 
             // An error takes precedence; the command array is null whenever an error is returned.
             if (error != null)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using common_agent;
 using Gateway;
@@ -16,7 +17,8 @@ namespace common_agent.Tests
     public class SyncRequestTests
     {
         /// <summary>
-        /// Answers every sync request with the same sequence of commands.
+        /// Answers every sync request with the same sequence of commands, then keeps the stream
+        /// open until the agent goes.
         /// </summary>
         private sealed class SequenceGateway : Gateway.Gateway.GatewayBase
         {
@@ -34,17 +36,19 @@ namespace common_agent.Tests
                 {
                     await responseStream.WriteAsync(command);
                 }
+
+                await Task.Delay(Timeout.Infinite, context.CancellationToken);
             }
         }
 
-        private static (AgentCommand[], Errors) Request(Gateway.Gateway.GatewayBase gateway)
+        private static (AgentCommand[], Errors) Request(Gateway.Gateway.GatewayBase gateway, double timeoutSeconds = 10)
         {
             var server = StandInGateway.Start(0, gateway);
             var service = ServiceTo("127.0.0.1:" + server.Ports.First().BoundPort);
             var payload = new Struct {Fields = {["rate"] = Value.ForNumber(5)}};
             var request = SingleCommandBuilder.CreateCommand(1, "_configuration", CommandRequest.Types.CommandType.Config, payload);
 
-            var result = service.SynchronousRequestCommand(request, TimeSpan.FromSeconds(10));
+            var result = service.SynchronousRequestCommand(request, TimeSpan.FromSeconds(timeoutSeconds));
             server.KillAsync().Wait();
             return result;
         }
@@ -85,6 +89,15 @@ namespace common_agent.Tests
             Assert.Null(lostCommands);
             Assert.Equal("device lost", lost.Message);
             Assert.Same(Constants.ErrUnknownCommand, unlisted);
+        }
+
+        [Fact]
+        public void AGatewayThatSendsNoStatusTimesOut()
+        {
+            var request = Task.Run(() => Request(new SequenceGateway(Status(ComState.Types.ComStatus.Connected)), 0.5));
+
+            Assert.True(request.Wait(TimeSpan.FromSeconds(15)));
+            Assert.Equal((null, Constants.ErrTimedOut), request.Result);
         }
     }
 }
