@@ -84,6 +84,8 @@ namespace common_agent
             // Each iteration creates a new channel and a child token source. Leaving the loop
             // requires cancellation of ctx, an initialization error, or a NotFound or
             // FailedPrecondition status.
+            // The channel of the client that gof sends through; it stays open while gof uses it.
+            Channel serviceChannel = null;
             while (true)
             {
                 _logger.LogInformation("Communicating: Agent-Gateway");
@@ -96,7 +98,7 @@ namespace common_agent
                     });
                 // Linked to ctx so that cancelling ctx also stops the stream, while cancelling
                 // this source at the end of an attempt only ends that attempt.
-                var cts = CancellationTokenSource.CreateLinkedTokenSource(ctx.Token);
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(ctx.Token);
 
                 var grpcClient = new Gateway.Gateway.GatewayClient(channel);
 
@@ -122,6 +124,7 @@ namespace common_agent
                     if (gof.GetGatewayClient() == null)
                     {
                         gof.SetGatewayClient(grpcClient);
+                        serviceChannel = channel;
                     }
                     
                     RunWithCancel(agent, grpcClient, cts.Token);
@@ -159,6 +162,14 @@ namespace common_agent
 
                 // cancel the client (and the runner thread)
                 cts.Cancel();
+                // Shut down this attempt's channel, and gof's once gof no longer sends through it.
+                if (channel != serviceChannel)
+                    channel.ShutdownAsync().Wait();
+                if (gof.GetGatewayClient() == null && serviceChannel != null)
+                {
+                    serviceChannel.ShutdownAsync().Wait();
+                    serviceChannel = null;
+                }
 
                 if (ctx.IsCancellationRequested)
                 {

@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Api;
 using common_agent;
 using Gateway;
 using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
 using Xunit;
 using Action = Gateway.Action;
 using static common_agent.Tests.GatewayHarness;
@@ -13,6 +17,34 @@ namespace common_agent.Tests
 {
     public class ClientTests
     {
+        /// <summary>
+        /// Ends every command stream at once, so that the agent reconnects.
+        /// </summary>
+        private sealed class EndingGateway : Gateway.Gateway.GatewayBase
+        {
+            public int Calls;
+
+            public override Task ReceiveCommand(IAsyncStreamReader<Ack> requestStream,
+                IServerStreamWriter<AgentCommand> responseStream, ServerCallContext context)
+            {
+                Interlocked.Increment(ref Calls);
+                return Task.CompletedTask;
+            }
+        }
+
+        /// <summary>
+        /// The channels to the target that Grpc.Core still holds, that is, not shut down.
+        /// </summary>
+        private static int ChannelsTo(string target)
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            lock (typeof(GrpcEnvironment).GetField("staticLock", flags).GetValue(null))
+            {
+                var channels = (HashSet<Channel>) typeof(GrpcEnvironment).GetField("registeredChannels", flags).GetValue(null);
+                return channels.Count(channel => channel.Target == target);
+            }
+        }
+
         [Fact]
         public void RunHandsEachCommandToItsHandlerAndAcksInOrder()
         {
@@ -56,6 +88,21 @@ namespace common_agent.Tests
             await harness.Run.WaitAsync(TimeSpan.FromSeconds(15));
             Assert.True(harness.Agent.Closed);
             Assert.Single(harness.Lines("refused"));
+        }
+
+        [Fact]
+        public void ReconnectsShutOldChannelsDown()
+        {
+            var gateway = new EndingGateway();
+            var harness = new GatewayHarness(new AgentCommand[0], gateway: gateway);
+
+            WaitFor(() => gateway.Calls >= 4);
+            var open = ChannelsTo("127.0.0.1:" + harness.Server.Ports.First().BoundPort);
+            harness.Stop();
+
+            // The first channel stays, as the service still sends through it; at most the current
+            // attempt's is open beside it.
+            Assert.InRange(open, 1, 2);
         }
 
         [Fact]

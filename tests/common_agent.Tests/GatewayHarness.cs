@@ -26,9 +26,9 @@ namespace common_agent.Tests
         public readonly Task Run;
 
         public GatewayHarness(AgentCommand[] commands, string token = "secret", KeyCertificatePair tls = null,
-            string ca = null)
+            string ca = null, Gateway.Gateway.GatewayBase gateway = null)
         {
-            var gateway = new StandInGateway("secret", commands, TextWriter.Synchronized(Output));
+            gateway ??= new StandInGateway("secret", commands, TextWriter.Synchronized(Output));
             Server = StandInGateway.Start(0, gateway, tls);
             var cfg = AgentConfig.NewFullConfig("test", token, "127.0.0.1:" + Server.Ports.First().BoundPort, ca, null, null, false);
             Run = Task.Run(() => Client.NewClient(cfg).Run(Agent, Context));
