@@ -149,7 +149,7 @@ namespace common_agent
                 var deserializer = new DeserializerBuilder().IgnoreUnmatchedProperties().Build();
                 // Unknown YAML keys are ignored. Only keys that match TU's YamlMember aliases are
                 // filled.
-                _optsFromFile = deserializer.Deserialize<TU>(File.OpenText(path));
+                _optsFromFile = deserializer.Deserialize<TU>(File.ReadAllText(path));
                 MergeSettings(FileKey);
             }
             catch (Exception e)
@@ -239,7 +239,8 @@ namespace common_agent
                     break;
                 }
                 // A flag value always overwrites, since flags have the highest priority. If flags
-                // are the first source, their object becomes the options object.
+                // are the first source, they are copied onto a new options object, so that later
+                // merges do not write into the flags.
                 case FlagKey:
                 {
                     if (_options != null)
@@ -257,7 +258,8 @@ namespace common_agent
                     }
                     else
                     {
-                        _options = _optsFromFlags;
+                        _options = new TU();
+                        MergeSettings(FlagKey);
                     }
                     break;
                 }

@@ -8,8 +8,10 @@ namespace common_agent.Tests
 {
     public class ConfiguratorTests
     {
-        [Fact]
-        public void FlagsBeatEnvBeatFileBeatDefaults()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FlagsBeatEnvBeatFileBeatDefaults(bool fileBeforeEnv)
         {
             Environment.SetEnvironmentVariable("CFGTESTTOKEN", "env-token");
             Environment.SetEnvironmentVariable("CFGTESTGATEWAY", "env-gateway");
@@ -20,8 +22,17 @@ namespace common_agent.Tests
             var configurator = new Configurator<BaseArguments>("test");
             Assert.Null(configurator.BindArguments(new[] {"-t", "flag-token", "-c", file}));
             configurator.SetEnvPrefix("cfgtest");
+            if (fileBeforeEnv)
+            {
+                Assert.Null(configurator.LoadConfigFile(file));
+            }
+
             configurator.AutomaticEnv();
-            Assert.Null(configurator.LoadConfigFile(configurator.Settings().ConfigFile));
+            if (!fileBeforeEnv)
+            {
+                Assert.Null(configurator.LoadConfigFile(configurator.Settings().ConfigFile));
+            }
+
             configurator.SetDefault(new BaseArguments {Type = "default-type", GatewayCA = "default-ca", GatewayCliCert = "default-cert"});
             var (cfg, err) = configurator.AgentConfig();
             File.Delete(file);
