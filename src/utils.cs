@@ -43,12 +43,11 @@ namespace common_agent
         }
         
         /// <summary>
-        /// DateTime.Millisecond is only the millisecond part of the current local second, from 0 to
-        /// 999, not time since the epoch.
+        /// The current Unix time in milliseconds, as UnixMilliEpoch.
         /// </summary>
         public static long UnixMilli()
         {
-            return DateTime.Now.Millisecond;
+            return UnixMilliEpoch();
         }
         
         /// <summary>

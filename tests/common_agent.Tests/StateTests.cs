@@ -46,6 +46,7 @@ namespace common_agent.Tests
             Assert.Equal((DataTypes.DataTypeNil, Constants.ErrUnknownDataType), Utils.DataTypeFromString("Int8"));
             Assert.Equal(4, Utils.DataTypeBytesLength(DataTypes.DataTypeFloat32));
             Assert.Equal(0, Utils.DataTypeBytesLength(DataTypes.DataTypeString));
+            Assert.True(Utils.UnixMilli() > 1600000000000);
         }
     }
 }
