@@ -132,15 +132,15 @@ namespace common_agent
                         Gateway.ActionResponse.Types.ResponseStatus.Success);
                     break;
                 default:
-                    // Unknown actions go to the connector first; if it handles one, this method
-                    // publishes nothing for it.
-                    if (_client.Action(action))
+                    // Unknown actions go to the connector first, when there is one; if it handles
+                    // one, this method publishes nothing for it.
+                    if (_client != null && _client.Action(action))
                     {
                         return;
                     }
 
-                    // Only actions the connector rejects get a None receipt with a with_error
-                    // state.
+                    // Actions the connector rejects, or that come with no connector, get a None
+                    // receipt with a with_error state.
                     update = ProtoUtils.StateUpdate(action.Id.ThingId,
                         ThingStateDefs.WithErrorStateValue, $"unknown action {action.Id.Name} scheduled");
                     ProtoUtils.AppendReceipt(update, action.ActionId, action.Parameter,
@@ -220,10 +220,14 @@ namespace common_agent
             }
 
             // Only a live connection is rebuilt; otherwise the new settings apply on the next
-            // connect.
+            // connect. A failed rebuild is published as the error state, as a failed connect is.
             if (_client != null && _client.IsConnected())
             {
-                await Connect(true);
+                var errorMessage = await Connect(true);
+                if (errorMessage.Length != 0)
+                {
+                    await _updater(ProtoUtils.StateUpdate(_id, ThingStateDefs.ErrorStateValue, errorMessage));
+                }
             }
         }
 
