@@ -76,7 +76,7 @@ namespace common_agent
                 { "protocol_version", Constants.ProtocolVersionValue }
             };
             
-            var gof = new GatewayService(_metadata, ctx.Token);
+            var gatewayService = new GatewayService(_metadata, ctx.Token);
             // A null TLS result falls back to insecure credentials. Any second returned value is
             // ignored.
             var (tls, _) = Utils.LoadTLSFiles(_cfg.GatewayCA, _cfg.GatewayCliCert, _cfg.GatewayCliKey);
@@ -84,7 +84,8 @@ namespace common_agent
             // Each iteration creates a new channel and a child token source. Leaving the loop
             // requires cancellation of ctx, an initialization error, or a NotFound or
             // FailedPrecondition status.
-            // The channel of the client that gof sends through; it stays open while gof uses it.
+            // The channel of the client that gatewayService sends through; it stays open while
+            // gatewayService uses it.
             Channel serviceChannel = null;
             while (true)
             {
@@ -106,7 +107,7 @@ namespace common_agent
                 {
                     // Initialize runs again on every reconnect, after the agent was closed by the
                     // previous failure.
-                    var initErr = agent.Initialize(ctx.Token, gof);
+                    var initErr = agent.Initialize(ctx.Token, gatewayService);
                     if (initErr != null)
                     {
                         _logger.LogError("Error during agent initialization: " + initErr.Message);
@@ -121,9 +122,9 @@ namespace common_agent
 
                     // A gateway client left over from an earlier attempt is kept. After an RPC
                     // error it is reset to null, so the new channel's client is installed.
-                    if (gof.GetGatewayClient() == null)
+                    if (gatewayService.GetGatewayClient() == null)
                     {
-                        gof.SetGatewayClient(grpcClient);
+                        gatewayService.SetGatewayClient(grpcClient);
                         serviceChannel = channel;
                     }
                     
@@ -145,7 +146,7 @@ namespace common_agent
                         }
 
                         _logger.LogDebug("Restarting GatewayService...");
-                        gof.SetGatewayClient(null);
+                        gatewayService.SetGatewayClient(null);
                         
                         switch (ex.StatusCode)
                         {
@@ -162,10 +163,11 @@ namespace common_agent
 
                 // cancel the client (and the runner thread)
                 cts.Cancel();
-                // Shut down this attempt's channel, and gof's once gof no longer sends through it.
+                // Shut down this attempt's channel, and gatewayService's once gatewayService no
+                // longer sends through it.
                 if (channel != serviceChannel)
                     channel.ShutdownAsync().Wait();
-                if (gof.GetGatewayClient() == null && serviceChannel != null)
+                if (gatewayService.GetGatewayClient() == null && serviceChannel != null)
                 {
                     serviceChannel.ShutdownAsync().Wait();
                     serviceChannel = null;
