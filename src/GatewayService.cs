@@ -45,7 +45,7 @@ namespace common_agent
         /// </summary>
         public IWaitToken UpdateValue(Gateway.Update update)
         {
-            Token tokenChan = new Token(_gatewayContext);
+            Token token = new Token(_gatewayContext);
             Task.Run(async () =>
             {
                 try
@@ -53,50 +53,50 @@ namespace common_agent
                     // With no client set, ack is null and no error is raised, so the token
                     // completes with its own default Ack.
                     Ack ack = _gatewayClient?.SendValueUpdate(update, _grpcMetadata, cancellationToken: _gatewayContext);
-                    tokenChan.Done(ack, null);
+                    token.Done(ack, null);
                 }
                 catch (Exception e)
                 {
-                    tokenChan.Done(null, e);
+                    token.Done(null, e);
                 }
             }, _gatewayContext);
-            return tokenChan;
+            return token;
         }
 
         public IWaitToken ResponseToAction(Gateway.ActionResponse response)
         {
-            Token tokenChan = new Token(_gatewayContext);
+            Token token = new Token(_gatewayContext);
             Task.Run(async () =>
             {
                 try
                 {
                     Ack ack = _gatewayClient?.SendActionResponse(response, _grpcMetadata, cancellationToken: _gatewayContext);
-                    tokenChan.Done(ack, null);
+                    token.Done(ack, null);
                 }
                 catch (Exception e)
                 {
-                    tokenChan.Done(null, e);
+                    token.Done(null, e);
                 }
             }, _gatewayContext);
-            return tokenChan;
+            return token;
         }
 
         public IWaitToken TriggerEvent(Gateway.Trigger trigger)
         {
-            Token tokenChan = new Token(_gatewayContext);
+            Token token = new Token(_gatewayContext);
             Task.Run(async () =>
             {
                 try
                 {
                     Ack ack = _gatewayClient?.SendEventTrigger(trigger, _grpcMetadata, cancellationToken: _gatewayContext);
-                    tokenChan.Done(ack, null);
+                    token.Done(ack, null);
                 }
                 catch (Exception e)
                 {
-                    tokenChan.Done(null, e);
+                    token.Done(null, e);
                 }
             }, _gatewayContext);
-            return tokenChan;
+            return token;
         }
 
         /// <summary>
@@ -105,20 +105,20 @@ namespace common_agent
         /// </summary>
         public IWaitToken ASynchronousRequestCommand(Gateway.CommandRequest request)
         {
-            Token tokenChan = new Token(_gatewayContext);
+            Token token = new Token(_gatewayContext);
             Task.Run(async () =>
             {
                 try
                 {
                     Ack ack = _gatewayClient?.SendAsyncCommandRequest(request, _grpcMetadata, cancellationToken: _gatewayContext);
-                    tokenChan.Done(ack, null);
+                    token.Done(ack, null);
                 }
                 catch (Exception e)
                 {
-                    tokenChan.Done(null, e);
+                    token.Done(null, e);
                 }
             }, _gatewayContext);
-            return tokenChan;
+            return token;
         }
 
         /// <summary>
