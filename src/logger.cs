@@ -9,12 +9,12 @@ namespace common_agent
     {
         [System.Obsolete]
         public static ILoggerFactory LoggerFactory { get; } =
-            ((ILoggerFactory) new Microsoft.Extensions.Logging.LoggerFactory()).AddConsole().AddDebug();
+            new Microsoft.Extensions.Logging.LoggerFactory().AddConsole().AddDebug();
 
         [System.Obsolete]
         public static Microsoft.Extensions.Logging.ILogger CreateLogger<T>(LogLevel level)
         {
-            return ((ILoggerFactory) new Microsoft.Extensions.Logging.LoggerFactory()).AddConsole(level).AddDebug().CreateLogger<T>();
+            return new Microsoft.Extensions.Logging.LoggerFactory().AddConsole(level).AddDebug().CreateLogger<T>();
         }
 
         /// <summary>
