@@ -186,10 +186,10 @@ namespace common_agent
                 HandlePropertyDelete(property.Id.Name);
             }
 
-            var kid = new PlcItem(property.Id.Name, (DataTypes)property.Type);
-            _properties[property.Id.Name] = kid;
+            var item = new PlcItem(property.Id.Name, (DataTypes)property.Type);
+            _properties[property.Id.Name] = item;
             // While disconnected the item is only stored; Connect subscribes every stored item.
-            _client?.Subscribe(kid);
+            _client?.Subscribe(item);
         }
 
         public void HandlePropertyDelete(string name)
