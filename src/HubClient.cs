@@ -117,20 +117,20 @@ namespace common_agent
                                     HandleNewThing(cmd.Thing, update => client.SendUpdateAsync(update, metadata).ResponseAsync);
                                     break;
                                 case Command.DataOneofCase.Property:
-                                    var pclient = getClient(cmd.Property.Id.ThingId);
-                                    if (pclient == null)
+                                    var propertyClient = getClient(cmd.Property.Id.ThingId);
+                                    if (propertyClient == null)
                                     {
                                         state.State = 3;
                                         state.Msg = $"thing '{cmd.Property.Id.ThingId}'not found";
                                     }
                                     else
                                     {
-                                        pclient.HandleProperty(cmd.Property);
+                                        propertyClient.HandleProperty(cmd.Property);
                                     }
                                     break;
                                 case Command.DataOneofCase.Delete:
-                                    var pclient2 = getClient(cmd.Delete.Id.ThingId);
-                                    if (pclient2 == null)
+                                    var deleteClient = getClient(cmd.Delete.Id.ThingId);
+                                    if (deleteClient == null)
                                     {
                                         state.State = 3;
                                         state.Msg = $"thing '{cmd.Delete.Id.ThingId}'not found";
@@ -141,30 +141,30 @@ namespace common_agent
                                         // client is closed and dropped from the map.
                                         if (cmd.Delete.Id.Name.Length == 0)
                                         {
-                                            pclient2.Close();
+                                            deleteClient.Close();
                                             clients.Remove(cmd.Delete.Id.ThingId);
                                         }
                                         else
                                         {
-                                            pclient2.HandlePropertyDelete(cmd.Delete.Id.Name);
+                                            deleteClient.HandlePropertyDelete(cmd.Delete.Id.Name);
                                         }
                                     }
                                     break;
                                 case Command.DataOneofCase.Write:
-                                    var pclient3 = getClient(cmd.Write.Id.ThingId);
-                                    if (pclient3 == null)
+                                    var writeClient = getClient(cmd.Write.Id.ThingId);
+                                    if (writeClient == null)
                                     {
                                         state.State = 3;
                                         state.Msg = $"thing '{cmd.Write.Id.ThingId}'not found";
                                     }
                                     else
                                     {
-                                        pclient3.HandleWrite(cmd.Write);
+                                        writeClient.HandleWrite(cmd.Write);
                                     }
                                     break;
                                 case Command.DataOneofCase.Action:
-                                    var pclient4 = getClient(cmd.Action.Id.ThingId);
-                                    if (pclient4 == null)
+                                    var actionClient = getClient(cmd.Action.Id.ThingId);
+                                    if (actionClient == null)
                                     {
                                         state.State = 3;
                                         state.Msg = $"thing '{cmd.Action.Id.ThingId}'not found";
@@ -173,7 +173,7 @@ namespace common_agent
                                     {
                                         // Actions are awaited, so the ack for an action is sent
                                         // only after it finishes.
-                                        await pclient4.HandleAction(cmd.Action);
+                                        await actionClient.HandleAction(cmd.Action);
                                     }
                                     break;
                                 default:
